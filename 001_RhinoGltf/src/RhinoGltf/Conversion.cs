@@ -11,8 +11,9 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using Material = Gltf.Net.Schema.Material;
 
-namespace RhinoGltf
+namespace Bridavio.Publish.Rhino3d.GltfExport
 {
     static class Conversion
     {
@@ -61,7 +62,7 @@ namespace RhinoGltf
             var t = Transform.PlaneToPlane(Plane.WorldXY, planeAfter);
 
             // Copy the scale
-            var s = xfm.GetScale(true);
+            var s = xfm.GetScale(false);
             var sMat = Transform.Scale(Plane.WorldXY, s.X, s.Y, s.Z);
 
             return t * sMat;
@@ -259,9 +260,9 @@ namespace RhinoGltf
 
         unsafe internal static bool IsOpaque(this Bitmap bitmap)
         {
-            if (bitmap.Flags.HasFlag(ImageFlags.HasTranslucent))
+            if (((ImageFlags)bitmap.Flags).HasFlag(ImageFlags.HasTranslucent))
                 return false;
-            if (!bitmap.Flags.HasFlag(ImageFlags.HasAlpha))
+            if (!((ImageFlags)bitmap.Flags).HasFlag(ImageFlags.HasAlpha))
                 return true;
 
             // we need to check the pixels
@@ -340,7 +341,13 @@ namespace RhinoGltf
             }
         }
 
-        internal static bool EncodeImage(string fn, int maxDim, bool forcePowerOfTwo, out ImageMimeType mimeType, out byte[] data, int jpgQuality = 70)
+        internal enum TextureFormat
+        {
+            Jpeg,
+            Png
+        }
+
+        internal static bool EncodeImage(string fn, int maxDim, bool forcePowerOfTwo, out TextureFormat textureFormat, out byte[] data, int jpgQuality = 70)
         {
             Bitmap bitmap = null;
             try
@@ -351,7 +358,7 @@ namespace RhinoGltf
             {
                 RhinoApp.WriteLine("Unable to read texture file: " + fn);
                 data = null;
-                mimeType = ImageMimeType.JPEG;
+                textureFormat = TextureFormat.Jpeg;
                 return false;
             }
 
@@ -385,7 +392,7 @@ namespace RhinoGltf
                 {
                     if (!isJpgEncoded || bitmap.IsOpaque())
                     {
-                        mimeType = ImageMimeType.JPEG;
+                        textureFormat = TextureFormat.Jpeg;
                         ImageCodecInfo jgpEncoder = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
                         var myEncoderParameters = new EncoderParameters() { Param = new EncoderParameter[] { new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)jpgQuality) } };
 
@@ -397,7 +404,7 @@ namespace RhinoGltf
                     }
                     else
                     {
-                        mimeType = ImageMimeType.PNG;
+                        textureFormat = TextureFormat.Png;
                         bitmap.Save(st, ImageFormat.Png);
                         bitmap.Dispose();
                         bitmap = null;
@@ -411,7 +418,7 @@ namespace RhinoGltf
                 RhinoApp.WriteLine("Failed to encode image: " + fn);
                 RhinoApp.WriteLine(ex.ToString());
                 data = null;
-                mimeType = ImageMimeType.JPEG;
+                textureFormat = TextureFormat.Jpeg;
                 return false;
             }
             finally
@@ -447,7 +454,7 @@ namespace RhinoGltf
         public static Transform CoordinateTransform(RhinoDoc doc) => FlipYZ
             * Transform.Scale(Point3d.Origin, RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters));
 
-        internal static Material GetObjectMaterial(ObjectAttributes attribute, RhinoDoc doc)
+        internal static Rhino.DocObjects.Material GetObjectMaterial(ObjectAttributes attribute, RhinoDoc doc)
         {
             var matIndex = attribute.MaterialSource == ObjectMaterialSource.MaterialFromLayer
                 ? doc.Layers[attribute.LayerIndex].RenderMaterialIndex
@@ -494,7 +501,7 @@ namespace RhinoGltf
                 RoughnessFactor = 0.5f
             }
         };
-        internal static void GetPBRMaterial(Material rhinoMat,
+        internal static void GetPBRMaterial(Rhino.DocObjects.Material rhinoMat,
             out Material.MaterialPBRMetallicRoughness pbr,
             out KHR_materials_pbrSpecularGlossiness pbrSpec)
         {
@@ -541,9 +548,35 @@ namespace RhinoGltf
             };
         }
 
-        internal static KHR_texture_transform GetTextureTransform(Material rhinoMat)
+        internal static Material.MaterialPBRMetallicRoughness GetPBRMaterial(RenderMaterial renderMaterial)
+        {
+            GetPBRMaterial(renderMaterial.SimulatedMaterial(RenderTexture.TextureGeneration.Allow), out var pbr, out _);
+            return pbr;
+        }
+
+        internal static KHR_texture_transform GetTextureTransform(Rhino.DocObjects.Material rhinoMat)
         {
             return null;
+        }
+
+        /// <summary>
+        /// The texture's repeat, offset and rotation as a glTF UV transform, null when they change nothing.
+        /// Texture coordinates are flipped along V (see GetTextureCoordinates), so V offset and rotation are mirrored.
+        /// </summary>
+        internal static KHR_texture_transform GetTextureTransform(RenderTexture texture)
+        {
+            var repeat = texture.GetRepeat();
+            var offset = texture.GetOffset();
+            var rotation = texture.GetRotation().Z * Math.PI / 180.0;
+            if (repeat.X == 1 && repeat.Y == 1 && offset.X == 0 && offset.Y == 0 && rotation == 0)
+                return null;
+
+            return new KHR_texture_transform()
+            {
+                Offset = new[] { (float)(offset.X - repeat.Y * Math.Sin(rotation)), (float)(1 - offset.Y - repeat.Y * Math.Cos(rotation)) },
+                Rotation = (float)-rotation,
+                Scale = new[] { (float)repeat.X, (float)repeat.Y },
+            };
         }
 
         internal static Layer FindLayer(Guid id, RhinoDoc doc)

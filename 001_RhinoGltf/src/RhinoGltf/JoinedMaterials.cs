@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 
-namespace RhinoGltf
+namespace Bridavio.Publish.Rhino3d.GltfExport
 {
     struct JoinedMaterial
     {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace RhinoGltf
+namespace Bridavio.Publish.Rhino3d.GltfExport
 {
     struct JoinedObject
     {

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace RhinoGltf
+namespace Bridavio.Publish.Rhino3d.GltfExport
 {
     [Serializable]
     public class Settings
@@ -69,5 +69,6 @@ namespace RhinoGltf
         public float CurveMinimumDistance = 0.001f;
         public float CurveAngleTolerance = 1.0f;
         public bool ReduceDrawCalls = true;
+        public bool ExplodeBlockInstances;
     }
 }

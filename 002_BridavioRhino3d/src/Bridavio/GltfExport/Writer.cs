@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
-using Bridavio.Publish.Rhino3d.Gltf;
 using Rhino.Render;
 using Material = Gltf.Net.Schema.Material;
 using Image = Gltf.Net.Schema.Image;
