@@ -21,10 +21,14 @@ namespace Bridavio.Tests
     public static class Host
     {
         public static readonly string LoadOutput;
-        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "bridavio-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "bridavio-tests");
 
         static Host()
         {
+            if (Directory.Exists(Folder))
+            {
+                Directory.Delete(Folder, true);
+            }
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
             LoadOutput = Capture(() => RhinoApp.LoadPlugIn(typeof(ElmeRio).Assembly));
@@ -125,6 +129,10 @@ namespace Bridavio.Tests
             mesh.Vertices.Add(x, y + size, z);
             mesh.Faces.AddFace(0, 1, 2, 3);
             mesh.Normals.ComputeNormals();
+            mesh.TextureCoordinates.Add(0, 0);
+            mesh.TextureCoordinates.Add(1, 0);
+            mesh.TextureCoordinates.Add(1, 1);
+            mesh.TextureCoordinates.Add(0, 1);
             return mesh;
         }
 
