@@ -14,9 +14,6 @@ namespace Gltf.Net.Extensions
         [JsonProperty("diffuseFactor")]
         public Vec4 DiffuseFactor { get; set; }
 
-        [JsonProperty("diffuseTexture")]
-        public Material.TextureInfo DiffuseTexture { get; set; }
-
         [JsonProperty("specularFactor")]
         public Vec3 SpecularFactor { get; set; }
 

@@ -21,7 +21,6 @@ namespace Rhino.Commands
     [Flags]
     public enum Style
     {
-        None = 0,
         ScriptRunner = 2,
     }
 
@@ -30,10 +29,7 @@ namespace Rhino.Commands
     {
         public CommandStyleAttribute(Style styles)
         {
-            Styles = styles;
         }
-
-        public Style Styles { get; }
     }
 
     public abstract class Command

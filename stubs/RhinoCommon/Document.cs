@@ -35,7 +35,7 @@ namespace Rhino
             return doc;
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
 
         public ObjectTable Objects { get; }
@@ -55,53 +55,21 @@ namespace Rhino
 
     public enum UnitSystem
     {
-        None = 0,
-        Microns = 1,
         Millimeters = 2,
-        Centimeters = 3,
         Meters = 4,
-        Kilometers = 5,
-        Inches = 8,
-        Feet = 9,
-        Miles = 10,
-        Yards = 19,
     }
 
     public static class RhinoMath
     {
-        /// <summary>The factor that turns a length in "from" units into "to" units (1 when either is None).</summary>
+        /// <summary>The factor that turns a length in "from" units into "to" units.</summary>
         public static double UnitScale(UnitSystem from, UnitSystem to)
         {
-            if (from == UnitSystem.None || to == UnitSystem.None)
-            {
-                return 1.0;
-            }
-            if (Inches(from) > 0 && Inches(to) > 0)
-            {
-                return Inches(from) / Inches(to);
-            }
             return Meters(from) / Meters(to);
         }
 
-        private static double Inches(UnitSystem unit) => unit switch
-        {
-            UnitSystem.Inches => 1,
-            UnitSystem.Feet => 12,
-            UnitSystem.Yards => 36,
-            UnitSystem.Miles => 63360,
-            _ => 0,
-        };
-
         private static double Meters(UnitSystem unit) => unit switch
         {
-            UnitSystem.Microns => 1e-6,
             UnitSystem.Millimeters => 1e-3,
-            UnitSystem.Centimeters => 1e-2,
-            UnitSystem.Kilometers => 1e3,
-            UnitSystem.Inches => 0.0254,
-            UnitSystem.Feet => 0.3048,
-            UnitSystem.Yards => 0.9144,
-            UnitSystem.Miles => 1609.344,
             _ => 1.0,
         };
     }

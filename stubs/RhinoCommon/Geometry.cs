@@ -42,14 +42,11 @@ namespace Rhino.Geometry
         }
 
         public static implicit operator Point3d(Point3f p) => new Point3d(p.X, p.Y, p.Z);
-        public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public override bool Equals(object obj) => obj is Point3d p && p == this;
         public override int GetHashCode() => (X, Y, Z).GetHashCode();
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
     public struct Point3f
@@ -64,12 +61,6 @@ namespace Rhino.Geometry
             Y = y;
             Z = z;
         }
-
-        public static bool operator ==(Point3f a, Point3f b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
-        public static bool operator !=(Point3f a, Point3f b) => !(a == b);
-        public override bool Equals(object obj) => obj is Point3f p && p == this;
-        public override int GetHashCode() => (X, Y, Z).GetHashCode();
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
     public struct Point2f
@@ -82,8 +73,6 @@ namespace Rhino.Geometry
             X = x;
             Y = y;
         }
-
-        public override string ToString() => FormattableString.Invariant($"{X},{Y}");
     }
 
     public struct Vector3d
@@ -137,13 +126,7 @@ namespace Rhino.Geometry
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double t) => new Vector3d(a.X * t, a.Y * t, a.Z * t);
-        public static Vector3d operator *(double t, Vector3d a) => a * t;
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-        public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
-        public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
-        public override bool Equals(object obj) => obj is Vector3d v && v == this;
-        public override int GetHashCode() => (X, Y, Z).GetHashCode();
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
     public struct Vector3f
@@ -158,8 +141,6 @@ namespace Rhino.Geometry
             Y = y;
             Z = z;
         }
-
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
     /// <summary>A 4x4 matrix acting on column vectors: p' = M * p.</summary>
@@ -367,9 +348,6 @@ namespace Rhino.Geometry
         public static bool operator !=(Transform a, Transform b) => !(a == b);
         public override bool Equals(object obj) => obj is Transform t && t == this;
         public override int GetHashCode() => (M00, M11, M22, M03, M13, M23).GetHashCode();
-
-        public override string ToString() => FormattableString.Invariant(
-            $"R0=({M00},{M01},{M02},{M03}), R1=({M10},{M11},{M12},{M13}), R2=({M20},{M21},{M22},{M23}), R3=({M30},{M31},{M32},{M33})");
     }
 
     /// <summary>An origin with orthonormal, right-handed X, Y and Z axes.</summary>
@@ -389,7 +367,6 @@ namespace Rhino.Geometry
 
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
         public static Plane WorldYZ => new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis);
-        public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
 
         /// <summary>
         /// Moves the origin and the axis directions by the transform, then makes the axes
@@ -499,7 +476,5 @@ namespace Rhino.Geometry
             }
             return q;
         }
-
-        public override string ToString() => FormattableString.Invariant($"{A},{B},{C},{D}");
     }
 }

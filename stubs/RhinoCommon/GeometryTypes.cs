@@ -1,6 +1,6 @@
 // Stand-in for Rhino's API (RhinoCommon), written for this project:
 // the kinds of geometry a document holds. There is no meshing or tessellation kernel:
-// breps, surfaces and extrusions carry the render mesh they are made with, and curves
+// breps and surfaces carry the render mesh they are made with, and curves
 // are their control polygons.
 using System;
 using System.Collections.Generic;
@@ -46,7 +46,7 @@ namespace Rhino.Geometry
             Point = location;
         }
 
-        public string Text { get; set; }
+        public string Text { get; }
         public Point3d Point { get; set; }
 
         public override GeometryBase Duplicate() => new TextDot(Text, Point);
@@ -66,11 +66,6 @@ namespace Rhino.Geometry
 
         public PointCloud()
         {
-        }
-
-        public PointCloud(IEnumerable<Point3d> points)
-        {
-            this.points.AddRange(points);
         }
 
         public int Count => points.Count;
@@ -162,14 +157,6 @@ namespace Rhino.Geometry
         }
     }
 
-    public class LineCurve : Curve
-    {
-        public LineCurve(Point3d from, Point3d to)
-        {
-            controlPoints = new Polyline(new[] { from, to });
-        }
-    }
-
     public class NurbsCurve : Curve
     {
         internal NurbsCurve(int degree, IEnumerable<Point3d> points)
@@ -177,17 +164,6 @@ namespace Rhino.Geometry
             this.degree = degree;
             controlPoints = new Polyline(points);
         }
-
-        /// <summary>A curve of the degree through the control points; null unless there are more points than the degree.</summary>
-        public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
-        {
-            var list = new Polyline(points);
-            if (periodic && list.Count > 0)
-                list.Add(list[0]);
-            return degree >= 1 && list.Count > degree ? new NurbsCurve(degree, list) : null;
-        }
-
-        public int Degree => degree;
 
         /// <summary>The control polygon (the stand-in doesn't tessellate).</summary>
         public PolylineCurve ToPolyline(int mainSegmentCount, int subSegmentCount, double maxAngleRadians, double maxChordLengthRatio,
@@ -244,14 +220,6 @@ namespace Rhino.Geometry
         internal override Mesh[] RenderMeshes() => new[] { renderMesh.DuplicateMesh() };
     }
 
-    /// <summary>An extrusion; here it only carries its render mesh.</summary>
-    public class Extrusion : Surface
-    {
-        public Extrusion(Mesh renderMesh) : base(renderMesh)
-        {
-        }
-    }
-
     /// <summary>A placement of an instance definition (block): used to nest blocks in a definition.</summary>
     public class InstanceReferenceGeometry : GeometryBase
     {
@@ -275,10 +243,6 @@ namespace Rhino.Geometry
 
     public class Polyline : Point3dList
     {
-        public Polyline()
-        {
-        }
-
         public Polyline(IEnumerable<Point3d> collection) : base(collection)
         {
         }
@@ -289,10 +253,6 @@ namespace Rhino.Collections
 {
     public class Point3dList : List<Rhino.Geometry.Point3d>
     {
-        public Point3dList()
-        {
-        }
-
         public Point3dList(IEnumerable<Rhino.Geometry.Point3d> collection) : base(collection)
         {
         }

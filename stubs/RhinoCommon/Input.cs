@@ -11,7 +11,6 @@ namespace Rhino.Input
 {
     public enum GetResult
     {
-        NoResult = 0,
         Cancel = 1,
         Nothing = 2,
         Option = 3,

@@ -17,7 +17,6 @@ namespace Rhino.DocObjects
         public Guid Id { get; set; }
         /// <summary>The layer's index in the table; -1 until added.</summary>
         public int Index { get; internal set; } = -1;
-        public int LayerIndex => Index;
         public string Name { get; set; } = "";
         public Guid ParentLayerId { get; set; }
         public Color Color { get; set; } = Color.Black;
@@ -66,8 +65,6 @@ namespace Rhino.DocObjects.Tables
         {
             this.doc = doc;
         }
-
-        public int Count => layers.Count;
 
         /// <summary>The layer at index, or null when there is none.</summary>
         public Layer this[int index] => index >= 0 && index < layers.Count ? layers[index] : null;
@@ -132,10 +129,8 @@ namespace Rhino.DocObjects.Tables
     [Flags]
     public enum RestoreLayerProperties
     {
-        None = 0,
         Current = 1,
         Visible = 2,
-        All = Current | Visible,
     }
 
     /// <summary>Saved layer visibilities (on/off and persistent) and current layer, by name.</summary>

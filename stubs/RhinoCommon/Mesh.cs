@@ -145,11 +145,11 @@ namespace Rhino.Geometry
             D = d;
         }
 
-        public int A { get; set; }
-        public int B { get; set; }
-        public int C { get; set; }
+        public int A { get; }
+        public int B { get; }
+        public int C { get; }
         /// <summary>The fourth corner; equal to C for a triangle.</summary>
-        public int D { get; set; }
+        public int D { get; }
 
         public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
@@ -174,17 +174,13 @@ namespace Rhino.Geometry
 
     public enum MeshType
     {
-        Default = 0,
-        Render = 0,
-        Analysis = 1,
         Preview = 2,
-        Any = 3,
     }
 }
 
 namespace Rhino.Geometry.Collections
 {
-    public class MeshVertexList : IEnumerable<Point3f>
+    public class MeshVertexList
     {
         private readonly Mesh mesh;
         internal readonly List<Point3f> Items = new List<Point3f>();
@@ -209,10 +205,6 @@ namespace Rhino.Geometry.Collections
         }
 
         public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
-
-        public int Add(Point3d vertex) => Add(vertex.X, vertex.Y, vertex.Z);
-
-        public int Add(Point3f vertex) => Add(vertex.X, vertex.Y, vertex.Z);
 
         /// <summary>x, y, z of every vertex.</summary>
         public float[] ToFloatArray() => Items.SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray();
@@ -262,9 +254,6 @@ namespace Rhino.Geometry.Collections
             list.Clear();
             list.AddRange(kept);
         }
-
-        public IEnumerator<Point3f> GetEnumerator() => Items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class MeshFaceList : IEnumerable<MeshFace>
@@ -370,7 +359,7 @@ namespace Rhino.Geometry.Collections
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class MeshVertexNormalList : IEnumerable<Vector3f>
+    public class MeshVertexNormalList
     {
         private readonly Mesh mesh;
         internal readonly List<Vector3f> Items = new List<Vector3f>();
@@ -393,8 +382,6 @@ namespace Rhino.Geometry.Collections
             Items.Add(new Vector3f(x, y, z));
             return Items.Count - 1;
         }
-
-        public int Add(Vector3f normal) => Add(normal.X, normal.Y, normal.Z);
 
         public int Add(Vector3d normal) => Add((float)normal.X, (float)normal.Y, (float)normal.Z);
 
@@ -425,12 +412,9 @@ namespace Rhino.Geometry.Collections
             }
             return vertices.Count > 0;
         }
-
-        public IEnumerator<Vector3f> GetEnumerator() => Items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class MeshVertexColorList : IEnumerable<Color>
+    public class MeshVertexColorList
     {
         internal readonly List<Color> Items = new List<Color>();
 
@@ -439,24 +423,12 @@ namespace Rhino.Geometry.Collections
         public Color this[int index]
         {
             get => Items[index];
-            set => Items[index] = value;
         }
-
-        public int Add(Color color)
-        {
-            Items.Add(color);
-            return Items.Count - 1;
-        }
-
-        public int Add(int red, int green, int blue) => Add(Color.FromArgb(red, green, blue));
 
         public void Clear() => Items.Clear();
-
-        public IEnumerator<Color> GetEnumerator() => Items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class MeshTextureCoordinateList : IEnumerable<Point2f>
+    public class MeshTextureCoordinateList
     {
         internal readonly List<Point2f> Items = new List<Point2f>();
 
@@ -465,7 +437,6 @@ namespace Rhino.Geometry.Collections
         public Point2f this[int index]
         {
             get => Items[index];
-            set => Items[index] = value;
         }
 
         public int Add(float s, float t)
@@ -474,14 +445,9 @@ namespace Rhino.Geometry.Collections
             return Items.Count - 1;
         }
 
-        public int Add(double s, double t) => Add((float)s, (float)t);
-
         public void Clear() => Items.Clear();
 
         /// <summary>The stand-in has no texture mappings (RhinoObject.GetTextureMapping gives null): does nothing.</summary>
         public bool SetTextureCoordinates(TextureMapping mapping) => false;
-
-        public IEnumerator<Point2f> GetEnumerator() => Items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -14,7 +14,6 @@ namespace Rhino.DocObjects
     [Flags]
     public enum ObjectType
     {
-        None = 0,
         Point = 1,
         PointSet = 2,
         Curve = 4,
@@ -37,7 +36,6 @@ namespace Rhino.DocObjects
     {
         ColorFromLayer = 0,
         ColorFromObject = 1,
-        ColorFromMaterial = 2,
         ColorFromParent = 3,
     }
 
@@ -45,7 +43,6 @@ namespace Rhino.DocObjects
     {
         private Dictionary<string, string> userStrings = new Dictionary<string, string>();
 
-        public string Name { get; set; }
         public int LayerIndex { get; set; }
         /// <summary>Index in the document's materials; -1 (the default material) by default.</summary>
         public int MaterialIndex { get; set; } = -1;
@@ -102,7 +99,6 @@ namespace Rhino.DocObjects
                 case PointCloud _: return new PointCloudObject(doc, geometry, attributes);
                 case TextDot _: return new TextDotObject(doc, geometry, attributes);
                 case Brep _: return new BrepObject(doc, geometry, attributes);
-                case Extrusion _: return new ExtrusionObject(doc, geometry, attributes);
                 case Surface _: return new SurfaceObject(doc, geometry, attributes);
                 case InstanceReferenceGeometry reference when doc.InstanceDefinitions.FindId(reference.ParentIdefId) != null:
                     return new InstanceObject(doc, geometry, attributes);
@@ -163,7 +159,7 @@ namespace Rhino.DocObjects
             return null;
         }
 
-        /// <summary>Breps, surfaces and extrusions already carry their render meshes: returns how many.</summary>
+        /// <summary>Breps and surfaces already carry their render meshes: returns how many.</summary>
         public int CreateMeshes(MeshType meshType, MeshingParameters parameters, bool ignoreCustomParameters) => geometry.RenderMeshes().Length;
 
         /// <summary>Copies of the render meshes (empty for curves, points, clouds, dots and blocks).</summary>
@@ -202,28 +198,24 @@ namespace Rhino.DocObjects
     {
         internal TextDotObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes) : base(doc, geometry, attributes) { }
         public override ObjectType ObjectType => ObjectType.TextDot;
-        public TextDot TextDotGeometry => (TextDot)Geometry;
     }
 
     public class BrepObject : RhinoObject
     {
         internal BrepObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes) : base(doc, geometry, attributes) { }
         public override ObjectType ObjectType => ObjectType.Brep;
-        public Brep BrepGeometry => (Brep)Geometry;
     }
 
     public class SurfaceObject : RhinoObject
     {
         internal SurfaceObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes) : base(doc, geometry, attributes) { }
         public override ObjectType ObjectType => ObjectType.Surface;
-        public Surface SurfaceGeometry => (Surface)Geometry;
     }
 
     public class ExtrusionObject : RhinoObject
     {
         internal ExtrusionObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes) : base(doc, geometry, attributes) { }
         public override ObjectType ObjectType => ObjectType.Extrusion;
-        public Extrusion ExtrusionGeometry => (Extrusion)Geometry;
     }
 
     /// <summary>A placed block: an instance definition with a transform.</summary>
@@ -277,16 +269,10 @@ namespace Rhino.DocObjects
 
         internal InstanceDefinition(int index, string name, string description, List<RhinoObject> objects)
         {
-            Index = index;
-            Name = name;
-            Description = description;
             this.objects = objects;
         }
 
         public Guid Id { get; } = Guid.NewGuid();
-        public int Index { get; }
-        public string Name { get; }
-        public string Description { get; }
 
         public RhinoObject[] GetObjects() => objects.ToArray();
     }
@@ -306,7 +292,7 @@ namespace Rhino.DocObjects.Tables
         }
 
         /// <summary>
-        /// Adds a copy of the geometry (Mesh, Curve, Point, PointCloud, TextDot, Brep, Surface, Extrusion or
+        /// Adds a copy of the geometry (Mesh, Curve, Point, PointCloud, TextDot, Brep, Surface or
         /// InstanceReferenceGeometry) with a copy of the attributes (null: the current layer). Returns the new
         /// object's id, or Guid.Empty for an unknown kind of geometry or block.
         /// </summary>
@@ -330,8 +316,6 @@ namespace Rhino.DocObjects.Tables
         public Guid AddPointCloud(PointCloud cloud, ObjectAttributes attributes = null) => Add(cloud, attributes);
         public Guid AddTextDot(string text, Point3d location, ObjectAttributes attributes = null) => Add(new TextDot(text, location), attributes);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes = null) => Add(brep, attributes);
-        public Guid AddSurface(Surface surface, ObjectAttributes attributes = null) => Add(surface, attributes);
-        public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes attributes = null) => Add(extrusion, attributes);
 
         /// <summary>Places the block definition at that index with the transform; Guid.Empty when there is no such definition.</summary>
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attributes = null)
@@ -339,11 +323,6 @@ namespace Rhino.DocObjects.Tables
             var definition = doc.InstanceDefinitions[instanceDefinitionIndex];
             return definition == null ? Guid.Empty : Add(new InstanceReferenceGeometry(definition.Id, instanceXform), attributes);
         }
-
-        /// <summary>The document object (or block definition object) with this id, or null.</summary>
-        public RhinoObject FindId(Guid id) =>
-            objects.FirstOrDefault(o => o.Id == id)
-            ?? doc.InstanceDefinitions.SelectMany(d => d.GetObjects()).FirstOrDefault(o => o.Id == id);
 
         /// <summary>Selects a visible document object; false when there is none with this id or it isn't visible.</summary>
         public bool Select(Guid objectId)
@@ -371,8 +350,6 @@ namespace Rhino.DocObjects.Tables
         /// <summary>Hides (and unselects) the object.</summary>
         public bool Hide(Guid objectId, bool ignoreLayerMode) => SetHidden(objectId, true);
 
-        public bool Show(Guid objectId, bool ignoreLayerMode) => SetHidden(objectId, false);
-
         private bool SetHidden(Guid objectId, bool hidden)
         {
             var obj = objects.FirstOrDefault(o => o.Id == objectId);
@@ -389,7 +366,7 @@ namespace Rhino.DocObjects.Tables
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
+    public class InstanceDefinitionTable
     {
         private readonly RhinoDoc doc;
         private readonly List<InstanceDefinition> definitions = new List<InstanceDefinition>();
@@ -398,8 +375,6 @@ namespace Rhino.DocObjects.Tables
         {
             this.doc = doc;
         }
-
-        public int Count => definitions.Count;
 
         public InstanceDefinition this[int index] => index >= 0 && index < definitions.Count ? definitions[index] : null;
 
@@ -428,8 +403,5 @@ namespace Rhino.DocObjects.Tables
             definitions.Add(new InstanceDefinition(definitions.Count, name, description, objects));
             return definitions.Count - 1;
         }
-
-        public IEnumerator<InstanceDefinition> GetEnumerator() => definitions.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -10,14 +10,11 @@ namespace Rhino.PlugIns
 {
     public enum LoadReturnCode
     {
-        ErrorNoDialog = -1,
-        ErrorShowDialog = 0,
         Success = 1,
     }
 
     public enum WriteFileResult
     {
-        Failure = 0,
         Success = 1,
         Cancel = 2,
     }

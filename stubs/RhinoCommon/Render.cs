@@ -73,8 +73,6 @@ namespace Rhino.DocObjects.Tables
     {
         private readonly List<Material> materials = new List<Material>();
 
-        public int Count => materials.Count;
-
         /// <summary>The material at index, or null (e.g. for -1, Rhino's default material).</summary>
         public Material this[int index] => index >= 0 && index < materials.Count ? materials[index] : null;
 
@@ -90,28 +88,13 @@ namespace Rhino.Display
 {
     public class DisplayMaterial
     {
-        private Texture bitmapTexture;
-
-        public DisplayMaterial()
-        {
-        }
-
-        public DisplayMaterial(Material material)
-        {
-            Diffuse = material.DiffuseColor;
-            Specular = material.SpecularColor;
-            Shine = material.Shine / 255.0;
-            Transparency = material.Transparency;
-            bitmapTexture = material.GetBitmapTexture();
-        }
-
-        public Color Diffuse { get; set; } = Color.White;
-        public Color Specular { get; set; } = Color.White;
+        public Color Diffuse { get; } = Color.White;
+        public Color Specular { get; } = Color.White;
         /// <summary>0 to 1.</summary>
-        public double Shine { get; set; }
-        public double Transparency { get; set; }
+        public double Shine { get; }
+        public double Transparency { get; }
 
-        public Texture GetBitmapTexture(bool front) => bitmapTexture;
+        public Texture GetBitmapTexture(bool front) => null;
     }
 }
 
@@ -121,7 +104,6 @@ namespace Rhino.Render
     {
         public enum StandardChildSlots
         {
-            None = 0,
             Bitmap = 1,
         }
 
@@ -133,9 +115,6 @@ namespace Rhino.Render
             this.material = material;
             bitmap = new RenderTexture(material);
         }
-
-        /// <summary>A new render material from a copy of the material.</summary>
-        public static RenderMaterial CreateBasicMaterial(Material material) => new RenderMaterial(material.Copy());
 
         public Guid Id { get; } = Guid.NewGuid();
         public string Name => material.Name;
@@ -157,7 +136,6 @@ namespace Rhino.Render
         public enum TextureGeneration
         {
             Allow = 0,
-            Disallow = 1,
         }
 
         private readonly Material material;
@@ -180,13 +158,11 @@ namespace Rhino.Render
         public Vector3d GetRepeat() => repeat;
         public void SetRepeat(Vector3d value) => repeat = value;
 
-        /// <summary>UV offset; (0,0,0) by default.</summary>
+        /// <summary>UV offset; always (0,0,0).</summary>
         public Vector3d GetOffset() => offset;
-        public void SetOffset(Vector3d value) => offset = value;
 
-        /// <summary>Rotation in degrees; Z is the UV rotation. (0,0,0) by default.</summary>
+        /// <summary>Rotation in degrees; Z is the UV rotation. Always (0,0,0).</summary>
         public Vector3d GetRotation() => rotation;
-        public void SetRotation(Vector3d value) => rotation = value;
     }
 
     public class SimulatedTexture
@@ -216,7 +192,7 @@ namespace Rhino.Render
         public double Azimuth { get; set; }
         /// <summary>Degrees.</summary>
         public double Altitude { get; set; }
-        /// <summary>Degrees; 90 by default.</summary>
-        public double North { get; set; } = 90;
+        /// <summary>Degrees; always 90.</summary>
+        public double North { get; } = 90;
     }
 }
