@@ -182,7 +182,7 @@ namespace Rhino.UI
     public static class Dialogs
     {
         /// <summary>
-        /// The layer dialog, answered by typing a layer's name or full path ("Parent::Child") of the
+        /// The layer dialog, answered by typing the name of a layer of the
         /// ActiveDoc. False for an unknown name or at the end of input.
         /// </summary>
         public static bool ShowSelectLayerDialog(ref int layerIndex, string dialogTitle, bool showNewLayerButton, bool showSetCurrentButton, ref bool initialSetCurrentState)

@@ -27,16 +27,6 @@ namespace Rhino.DocObjects
         /// <summary>Position in the layer panel: parents before their children, siblings in table order.</summary>
         public int SortIndex => Document == null ? -1 : Document.Layers.SortOrder().IndexOf(this);
 
-        /// <summary>Names from the top-level layer down, joined by "::".</summary>
-        public string FullPath
-        {
-            get
-            {
-                var parent = Document?.Layers.FindId(ParentLayerId);
-                return parent == null ? Name : parent.FullPath + "::" + Name;
-            }
-        }
-
         public bool GetPersistentVisibility() => persistentVisibility;
 
         public void SetPersistentVisibility(bool persistentVisibility)
@@ -84,10 +74,9 @@ namespace Rhino.DocObjects.Tables
 
         public Layer FindId(Guid id) => layers.FirstOrDefault(l => l.Id == id);
 
-        /// <summary>The first layer with this name or full path ("Parent::Child"), ignoring case; null when none.</summary>
+        /// <summary>The first layer with this name, ignoring case; null when none.</summary>
         public Layer FindName(string layerName) =>
-            layers.FirstOrDefault(l => string.Equals(l.FullPath, layerName, StringComparison.OrdinalIgnoreCase))
-            ?? layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
+            layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
 
         public int CurrentLayerIndex { get; private set; }
 

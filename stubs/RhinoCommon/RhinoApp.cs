@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using Rhino.Commands;
 using Rhino.PlugIns;
 
@@ -34,7 +33,7 @@ namespace Rhino
 
         /// <summary>
         /// Loads a plug-in as Rhino does: makes the assembly's PlugIn subclass and one of each of its
-        /// commands, then calls OnLoad. Loading an assembly again replaces its plug-in and commands.
+        /// commands, then calls OnLoad.
         /// Returns the plug-in, or null when there is none or OnLoad failed.
         /// </summary>
         public static PlugIn LoadPlugIn(Assembly assembly)
@@ -55,7 +54,6 @@ namespace Rhino
                 WriteLine($"Unable to load {plugInType.Name}. {errorMessage}");
                 return null;
             }
-            plugIns.RemoveAll(p => p.GetType().Assembly == assembly);
             plugIns.Add(plugIn);
             foreach (var command in newCommands)
             {
@@ -67,25 +65,19 @@ namespace Rhino
         /// <summary>
         /// Runs a typed line as Rhino's command line does. The first word names a command (EnglishName;
         /// a leading "-" runs it Scripted, "_" is ignored), run on the ActiveDoc. The next words (a space
-        /// is Enter; "" is an empty answer) and then lines of Console.In answer its prompts; end of input
-        /// cancels. Words left when it ends are run as further commands. A command's exception is printed.
-        /// Returns true when every command returned Result.Success.
+        /// is Enter) and then lines of Console.In answer its prompts; end of input cancels.
+        /// A command's exception is printed. Returns true when the command returned Result.Success.
         /// </summary>
         public static bool RunScript(string script, bool echo)
         {
             if (echo)
                 WriteLine("Command: " + script);
             answers.Clear();
-            foreach (var word in SplitWords(script))
+            foreach (var word in (script ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
             {
                 answers.Enqueue(word);
             }
-            bool success = answers.Count > 0;
-            while (answers.Count > 0)
-            {
-                success &= RunCommand(answers.Dequeue());
-            }
-            return success;
+            return answers.Count > 0 && RunCommand(answers.Dequeue());
         }
 
         private static bool RunCommand(string typedName)
@@ -111,36 +103,6 @@ namespace Rhino
                 WriteLine($"Command {command.EnglishName} failed: {e}");
                 return false;
             }
-        }
-
-        private static List<string> SplitWords(string script)
-        {
-            var words = new List<string>();
-            var word = new StringBuilder();
-            bool inQuotes = false, inWord = false;
-            foreach (var c in script ?? "")
-            {
-                if (c == '"')
-                {
-                    inQuotes = !inQuotes;
-                    inWord = true;
-                }
-                else if (char.IsWhiteSpace(c) && !inQuotes)
-                {
-                    if (inWord)
-                        words.Add(word.ToString());
-                    word.Clear();
-                    inWord = false;
-                }
-                else
-                {
-                    word.Append(c);
-                    inWord = true;
-                }
-            }
-            if (inWord)
-                words.Add(word.ToString());
-            return words;
         }
 
         /// <summary>Prints a prompt and returns the answer: the next word of the script, else a line of Console.In (null at its end).</summary>
