@@ -110,15 +110,14 @@ namespace Rhino.Geometry
                     c[i, j] = m[i1, j1] * m[i2, j2] - m[i1, j2] * m[i2, j1];
                 }
             }
-            var det = m[0, 0] * c[0, 0] + m[0, 1] * c[0, 1] + m[0, 2] * c[0, 2];
-            var sign = det < 0 ? -1 : 1;
+            // Used as it is, with det's sign: after a mirror the normals flip, as the faces keep their vertex order.
             for (int i = 0; i < Normals.Count; i++)
             {
                 var n = Normals[i];
                 var v = new Vector3d(
-                    sign * (c[0, 0] * n.X + c[0, 1] * n.Y + c[0, 2] * n.Z),
-                    sign * (c[1, 0] * n.X + c[1, 1] * n.Y + c[1, 2] * n.Z),
-                    sign * (c[2, 0] * n.X + c[2, 1] * n.Y + c[2, 2] * n.Z));
+                    c[0, 0] * n.X + c[0, 1] * n.Y + c[0, 2] * n.Z,
+                    c[1, 0] * n.X + c[1, 1] * n.Y + c[1, 2] * n.Z,
+                    c[2, 0] * n.X + c[2, 1] * n.Y + c[2, 2] * n.Z);
                 v.Unitize();
                 Normals[i] = new Vector3f((float)v.X, (float)v.Y, (float)v.Z);
             }

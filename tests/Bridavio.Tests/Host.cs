@@ -101,6 +101,16 @@ namespace Bridavio.Tests
             return gltf;
         }
 
+        /// <summary>The values of an accessor of floats or unsigned shorts, component after component.</summary>
+        public static float[] Values(JObject gltf, byte[] buffer, int accessor)
+        {
+            var a = gltf["accessors"][accessor];
+            int offset = (int?)gltf["bufferViews"][(int)a["bufferView"]]["byteOffset"] ?? 0;
+            bool floats = (int)a["componentType"] == 5126;
+            int count = (int)a["count"] * ((string)a["type"] == "VEC3" ? 3 : 1);
+            return Enumerable.Range(0, count).Select(i => floats ? BitConverter.ToSingle(buffer, offset + 4 * i) : BitConverter.ToUInt16(buffer, offset + 2 * i)).ToArray();
+        }
+
         public static JToken[] Nodes(JObject gltf, string name) => gltf["nodes"].Where(n => (string)n["name"] == name).ToArray();
 
         /// <summary>The primitive modes of the meshes under the node, through its children.</summary>

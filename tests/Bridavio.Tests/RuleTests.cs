@@ -137,7 +137,7 @@ namespace Bridavio.Tests
             var path = Host.Export(BlockModel(), ".gltf", out var output);
 
             Assert.Contains("Meshed a block instance because the transform was skewed or mirrored.", output);
-            var gltf = Host.Read(path, out _);
+            var gltf = Host.Read(path, out var buffer);
             Assert.Equal(2, gltf["meshes"].Count());
             var placed = gltf["nodes"].Where(n => (int?)n["mesh"] == 0).ToArray();
             Assert.Equal(new[] { 1f, 0f, 0f }, placed[0]["translation"].Select(v => (float)v));
@@ -146,6 +146,29 @@ namespace Bridavio.Tests
             Assert.Equal(new[] { 0, 0.7071, 0, 0.7071 }, placed[1]["rotation"].Select(v => Math.Round((double)v, 4)));
             Assert.Equal(new[] { 1f, 1f, 2f }, placed[1]["scale"].Select(v => (float)v));
             Assert.Null(gltf["nodes"].Single(n => (int?)n["mesh"] == 1)["translation"]);
+
+            // The mirrored block's normals agree with its faces' winding.
+            var mirrored = gltf["meshes"][1]["primitives"][0];
+            var positions = Host.Values(gltf, buffer, (int)mirrored["attributes"]["POSITION"]);
+            var corners = Host.Values(gltf, buffer, (int)mirrored["indices"]).Take(3).Select(i => new Vector3d(positions[3 * (int)i], positions[3 * (int)i + 1], positions[3 * (int)i + 2])).ToArray();
+            var normal = Host.Values(gltf, buffer, (int)mirrored["attributes"]["NORMAL"]);
+            Assert.True(Vector3d.CrossProduct(corners[1] - corners[0], corners[2] - corners[0]) * new Vector3d(normal[0], normal[1], normal[2]) > 0);
+
+            // A block of nothing exportable (or of such a block) is left out; a skewed nested placement is meshed.
+            var doc = Host.NewDoc();
+            int dots = doc.InstanceDefinitions.Add("Dots", "", Point3d.Origin, new GeometryBase[] { new TextDot("A", Point3d.Origin), new Rhino.Geometry.Point(Point3d.Origin) }, null);
+            int empty = doc.InstanceDefinitions.Add("Empty", "", Point3d.Origin, new[] { new InstanceReferenceGeometry(doc.InstanceDefinitions[dots].Id, Transform.Identity) }, null);
+            int inner = doc.InstanceDefinitions.Add("Inner", "", Point3d.Origin, new[] { Host.Square(0, 0, 0) }, null);
+            int outer = doc.InstanceDefinitions.Add("Outer", "", Point3d.Origin, new GeometryBase[]
+                { new InstanceReferenceGeometry(doc.InstanceDefinitions[inner].Id, Transform.Rotation(Math.PI / 4, Vector3d.ZAxis, Point3d.Origin)), Host.Square(2000, 0, 0) }, null);
+            doc.Objects.AddInstanceObject(dots, Transform.Identity);
+            doc.Objects.AddInstanceObject(empty, Transform.Identity);
+            doc.Objects.AddInstanceObject(outer, Transform.Scale(Plane.WorldXY, 1, 2, 1));
+            doc.Objects.AddMesh(Host.Square(0, 0, 5000));
+            var nested = Host.Export(doc, out _);
+            var bounds = nested["accessors"][(int)nested["meshes"].Single()["primitives"][0]["attributes"]["POSITION"]];
+            Assert.Equal(new[] { -0.7071, 0, -2.8284 }, bounds["min"].Select(v => Math.Round((double)v, 4)));
+            Assert.Equal(new[] { 3.0, 5, 0 }, bounds["max"].Select(v => Math.Round((double)v, 4)));
 
             Host.UseSettings(s => s.ExplodeBlockInstances = true);
             var exploded = Host.Export(BlockModel(), out _);
@@ -178,7 +201,9 @@ namespace Bridavio.Tests
             leaves.SetBitmapTexture(Image("leaves.png", 300, 200, Color.FromArgb(128, 0, 255, 0), ImageFormat.Png));
             var brick = new Material { Name = "Brick" };
             brick.SetBitmapTexture(Image("brick.jpg", 100, 60, Color.Brown, ImageFormat.Jpeg));
-            foreach (var material in new[] { glass, leaves, brick })
+            var missing = new Material { Name = "Missing" };
+            missing.SetBitmapTexture(Path.Combine(Host.Folder, "missing.png"));
+            foreach (var material in new[] { glass, leaves, brick, missing })
             {
                 doc.Objects.AddMesh(Host.Square(0, 0, 0), new ObjectAttributes { MaterialSource = ObjectMaterialSource.MaterialFromObject, MaterialIndex = doc.Materials.Add(material) });
             }
@@ -188,9 +213,9 @@ namespace Bridavio.Tests
             var gltf = Host.Export(doc, out var buffer);
 
             var materials = gltf["meshes"].Select(m => gltf["materials"][(int)m["primitives"][0]["material"]]).ToArray();
-            Assert.Equal(new[] { "Glass", "Leaves", "Brick", null }, materials.Select(m => (string)m["name"]));
+            Assert.Equal(new[] { "Glass", "Leaves", "Brick", "Missing", null }, materials.Select(m => (string)m["name"]));
             Assert.Equal(new[] { 1f, 0f, 0f, 0.5f }, materials[0]["pbrMetallicRoughness"]["baseColorFactor"].Select(v => (float)v));
-            Assert.Equal(new[] { "BLEND", "BLEND", null, null }, materials.Select(m => (string)m["alphaMode"]));
+            Assert.Equal(new[] { "BLEND", "BLEND", null, null, null }, materials.Select(m => (string)m["alphaMode"]));
             Assert.Equal(new[] { "image/png", "image/jpeg" }, gltf["images"].Select(i => (string)i["mimeType"]));
             var view = gltf["bufferViews"][(int)gltf["images"][0]["bufferView"]];
             using (var image = new Bitmap(new MemoryStream(buffer, (int?)view["byteOffset"] ?? 0, (int)view["byteLength"])))
@@ -198,8 +223,9 @@ namespace Bridavio.Tests
                 Assert.Equal(new Size(128, 64), image.Size);
             }
             Assert.Equal(new[] { 2f, 2f }, materials[2]["pbrMetallicRoughness"]["baseColorTexture"]["extensions"]["KHR_texture_transform"]["scale"].Select(v => (float)v));
-            Assert.NotNull(materials[3]["extensions"]["KHR_materials_unlit"]);
-            Assert.Equal(new[] { 0f, 0.2f, 1f, 1f }, materials[3]["pbrMetallicRoughness"]["baseColorFactor"].Select(v => (float)v));
+            Assert.Null(materials[3]["pbrMetallicRoughness"]["baseColorTexture"]);
+            Assert.NotNull(materials[4]["extensions"]["KHR_materials_unlit"]);
+            Assert.Equal(new[] { 0f, 0.2f, 1f, 1f }, materials[4]["pbrMetallicRoughness"]["baseColorFactor"].Select(v => (float)v));
             Assert.Contains("KHR_materials_unlit", gltf["extensionsUsed"].Select(e => (string)e));
         }
 

@@ -63,9 +63,9 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             foreach (RhinoObject obj in this.objects)
             {
                 var scenes = this.objectScenes[obj.Id];
-                if (obj is InstanceObject instance && !Conversion.IsTRS(instance.InstanceXform))
+                if (obj is InstanceObject instance && !IsTRS(instance.InstanceDefinition, instance.InstanceXform))
                 {
-                    // glTF nodes can't hold a skewed or mirrored transform.
+                    // glTF nodes can't hold a skewed or mirrored transform, its own or a nested block's combined one.
                     if (!hasWarnedAboutSkewedInstances)
                     {
                         RhinoApp.WriteLine("Meshed a block instance because the transform was skewed or mirrored.");
@@ -76,11 +76,13 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                     continue;
                 }
 
-                comparableObjects.Add(Create(obj, obj.Attributes, Transform.Identity, scenes, null));
-                if (obj is InstanceObject reference)
+                if (obj is InstanceObject reference && !AddDefinition(reference.InstanceDefinition, scenes, definitions, comparableObjects))
                 {
-                    AddDefinition(reference.InstanceDefinition, scenes, definitions, comparableObjects);
+                    // Nothing in the block is exported, as with its objects themselves.
+                    continue;
                 }
+
+                comparableObjects.Add(Create(obj, obj.Attributes, Transform.Identity, scenes, null));
             }
         }
 
@@ -193,7 +195,14 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             return comparable;
         }
 
-        private static void AddDefinition(InstanceDefinition definition, List<string> scenes,
+        private static bool IsTRS(InstanceDefinition definition, Transform transform) =>
+            Conversion.IsTRS(transform) && definition.GetObjects().OfType<InstanceObject>()
+                .All(nested => IsTRS(nested.InstanceDefinition, transform * nested.InstanceXform));
+
+        /**
+         * False when the definition holds nothing exportable, through its nested blocks.
+         */
+        private static bool AddDefinition(InstanceDefinition definition, List<string> scenes,
             Dictionary<Guid, List<ComparableRhinoObject>> definitions, List<IComparableRhinoObject> comparableObjects)
         {
             if (!definitions.TryGetValue(definition.Id, out var entries))
@@ -202,6 +211,11 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 definitions.Add(definition.Id, entries);
                 foreach (RhinoObject obj in definition.GetObjects().Where(IsExportable))
                 {
+                    if (obj is InstanceObject nested && !AddDefinition(nested.InstanceDefinition, scenes, definitions, comparableObjects))
+                    {
+                        continue;
+                    }
+
                     entries.Add(Create(obj, obj.Attributes, Transform.Identity, scenes, definition.Id));
                 }
 
@@ -220,6 +234,8 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             {
                 AddDefinition(nested.InstanceObject.InstanceDefinition, scenes, definitions, comparableObjects);
             }
+
+            return entries.Count > 0;
         }
 
         private static IEnumerable<ComparableRhinoObject> Explode(InstanceObject instance, List<string> scenes)

@@ -455,12 +455,16 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             }
 
             bool hasTexture = false;
+            RenderTexture bitmap = null;
+            TextureData td = default;
             if (renderMat.GetTextureOnFromUsage(RenderMaterial.StandardChildSlots.Bitmap))
             {
-                RenderTexture bitmap = renderMat.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Bitmap);
+                bitmap = renderMat.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Bitmap);
 
-                if (!this.textureMap.TryGetValue(bitmap.Id, out TextureData td))
+                if (!this.textureMap.TryGetValue(bitmap.Id, out td))
                 {
+                    // Stays -1 when the image can't be read: the material is then written without a texture.
+                    td.GltfIndex = -1;
                     SimulatedTexture texture = bitmap.SimulatedTexture(RenderTexture.TextureGeneration.Allow);
                     if (Conversion.EncodeImage(texture.Filename, this.settings.MaxImageDimension, this.settings.ForcePowerOfTwoImages,
                             out Conversion.TextureFormat textureFormat, out byte[] imageData, this.settings.JpgQuality))
@@ -479,7 +483,10 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
 
                     this.textureMap.Add(bitmap.Id, td);
                 }
+            }
 
+            if (bitmap != null && td.GltfIndex >= 0)
+            {
                 if (td.HasTransparency)
                 {
                     gltfMat.AlphaMode = new Nullable<Material.MaterialAlphaMode>(Material.MaterialAlphaMode.BLEND);
