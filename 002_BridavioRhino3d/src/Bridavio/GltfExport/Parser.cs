@@ -228,11 +228,11 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 {
                     entry.Scenes.AddRange(scenes.Except(entry.Scenes).ToList());
                 }
-            }
 
-            foreach (ComparableInstanceReference nested in entries.OfType<ComparableInstanceReference>())
-            {
-                AddDefinition(nested.InstanceObject.InstanceDefinition, scenes, definitions, comparableObjects);
+                foreach (ComparableInstanceReference nested in entries.OfType<ComparableInstanceReference>())
+                {
+                    AddDefinition(nested.InstanceObject.InstanceDefinition, scenes, definitions, comparableObjects);
+                }
             }
 
             return entries.Count > 0;
