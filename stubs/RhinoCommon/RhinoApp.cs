@@ -1,5 +1,5 @@
 // Stand-in for Rhino's API (RhinoCommon), written for this project:
-// the application: output, loading a plug-in and running commands from typed lines.
+// the application: output, loading a plug-in and running commands from typed lines; the platform it runs on.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -111,5 +111,13 @@ namespace Rhino
             Console.Out.WriteLine(prompt);
             return answers.Count > 0 ? answers.Dequeue() : Console.In.ReadLine();
         }
+    }
+}
+
+namespace Rhino.Runtime
+{
+    public static class HostUtils
+    {
+        public static bool RunningOnWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
     }
 }

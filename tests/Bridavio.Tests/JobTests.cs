@@ -189,6 +189,8 @@ namespace Bridavio.Tests
             var b = doc.Layers[doc.Layers.Add(new Layer { Name = "B", ParentLayerId = root.Id })];
             int b1 = doc.Layers.Add(new Layer { Name = "B1", ParentLayerId = b.Id });
             int b2 = doc.Layers.Add(new Layer { Name = "B2", ParentLayerId = b.Id });
+            b.IsVisible = false;
+            b.SetPersistentVisibility(false);
             doc.NamedLayerStates.Save("Old");
 
             Host.Run("BridavioSequence Root", "\n");
@@ -204,6 +206,7 @@ namespace Bridavio.Tests
             Assert.Equal(4, doc.NamedLayerStates.Count);
             doc.Layers[a].IsVisible = true;
             Assert.Contains("No valid children found.", Host.Run("BridavioSequence A", "\n"));
+            Assert.Equal(4, doc.NamedLayerStates.Count);
         }
     }
 }

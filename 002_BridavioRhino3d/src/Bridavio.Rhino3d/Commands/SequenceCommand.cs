@@ -61,14 +61,6 @@ namespace Bridavio.Publish.Rhino3d
             {
                 doc.Views.RedrawEnabled = false;
 
-                if (clear.CurrentValue)
-                {
-                    foreach (var name in doc.NamedLayerStates.Names)
-                    {
-                        doc.NamedLayerStates.Delete(name);
-                    }
-                }
-
                 var layers = (!recurse.CurrentValue
                     ? root.GetChildren() ?? new Layer[0]
                     : RecurseLayers(root)
@@ -78,6 +70,14 @@ namespace Bridavio.Publish.Rhino3d
                 {
                     RhinoApp.WriteLine("No valid children found.");
                     return Result.Cancel;
+                }
+
+                if (clear.CurrentValue)
+                {
+                    foreach (var name in doc.NamedLayerStates.Names)
+                    {
+                        doc.NamedLayerStates.Delete(name);
+                    }
                 }
 
                 var numberOfDecimals = (layers.Count + 1).ToString().Length;
@@ -108,8 +108,8 @@ namespace Bridavio.Publish.Rhino3d
                     {
                         child.IsVisible = false;
                         child.SetPersistentVisibility(false);
-                        DeactivateChildrenRecursive(doc, child);
                     }
+                    DeactivateChildrenRecursive(doc, child);
                 }
             }
         }

@@ -77,7 +77,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             this.transform = transform;
             this.doc = doc;
 
-            string platform = "osx";
+            string platform = Rhino.Runtime.HostUtils.RunningOnWindows ? "win" : "osx";
 
             string generator =
                 $"Bridavio/{ElmeRio.Instance.Version}/Rhino/{RhinoApp.ExeVersion}.{RhinoApp.ExeServiceRelease}/{platform}";

@@ -74,7 +74,7 @@ namespace Bridavio.Publish.Rhino3d
             {
                 var file = WebUtility.UrlEncode(address ?? "");
                 var sessionName = RhinoDoc.ActiveDoc?.Name;
-                var os = "osx";
+                var os = Rhino.Runtime.HostUtils.RunningOnWindows ? "windows" : "osx";
 
                 var queryParams = new Dictionary<string, string>()
                 {
@@ -87,7 +87,7 @@ namespace Bridavio.Publish.Rhino3d
                 };
                 if (doc.Name != null)
                 {
-                    queryParams["name"] = doc.Name.Replace(".3dm", "");
+                    queryParams["name"] = Uri.EscapeDataString(doc.Name.Replace(".3dm", ""));
                 }
 
                 if (doc.Lights.Sun.Enabled)
