@@ -38,7 +38,7 @@ namespace Bridavio.Publish.Rhino3d
             settings.Binary = index == 1;
             try
             {
-                if (Exporter.ExportDocument(doc, filename, settings, bakeTexturesIntoMaterials: false, exportSelectedOnly: options.WriteSelectedObjectsOnly))
+                if (Exporter.ExportDocument(doc, filename, settings, selectedOnly: options.WriteSelectedObjectsOnly))
                 {
                     return WriteFileResult.Success;
                 }
@@ -81,7 +81,7 @@ namespace Bridavio.Publish.Rhino3d
             {
 
                 var hasSelected = doc.Objects.GetSelectedObjects(false, false).Count() > 0;
-                if (!Exporter.ExportDocument(doc, tempFilepath, settings, bakeTexturesIntoMaterials: false, exportSelectedOnly: hasSelected))
+                if (!Exporter.ExportDocument(doc, tempFilepath, settings, selectedOnly: hasSelected))
                 {
                     RhinoApp.WriteLine($"Gltf export cancelled.");
                     return Result.Failure;

@@ -196,7 +196,7 @@ namespace Bridavio.Tests
         {
             Host.UseSettings(s => s.MaxImageDimension = 128);
             var doc = Host.NewDoc();
-            var glass = new Material { Name = "Glass", DiffuseColor = Color.FromArgb(255, 0, 0), Transparency = 0.5 };
+            var glass = new Material { Name = "Glass", DiffuseColor = Color.FromArgb(255, 0, 0), Transparency = 0.5, Shine = 255 };
             var leaves = new Material { Name = "Leaves" };
             leaves.SetBitmapTexture(Image("leaves.png", 300, 200, Color.FromArgb(128, 0, 255, 0), ImageFormat.Png));
             var brick = new Material { Name = "Brick" };
@@ -215,6 +215,7 @@ namespace Bridavio.Tests
             var materials = gltf["meshes"].Select(m => gltf["materials"][(int)m["primitives"][0]["material"]]).ToArray();
             Assert.Equal(new[] { "Glass", "Leaves", "Brick", "Missing", null }, materials.Select(m => (string)m["name"]));
             Assert.Equal(new[] { 1f, 0f, 0f, 0.5f }, materials[0]["pbrMetallicRoughness"]["baseColorFactor"].Select(v => (float)v));
+            Assert.Equal(new[] { 0f, 1f }, materials.Take(2).Select(m => (float)m["pbrMetallicRoughness"]["roughnessFactor"]));
             Assert.Equal(new[] { "BLEND", "BLEND", null, null, null }, materials.Select(m => (string)m["alphaMode"]));
             Assert.Equal(new[] { "image/png", "image/jpeg" }, gltf["images"].Select(i => (string)i["mimeType"]));
             var view = gltf["bufferViews"][(int)gltf["images"][0]["bufferView"]];

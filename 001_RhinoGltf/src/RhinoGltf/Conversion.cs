@@ -330,6 +330,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 var low = Math.Pow(2, power);
                 var high = Math.Pow(2, power + 1);
                 if (max > 0 && high > max) return (int)low;
+                if (low >= val) return (int)low;
                 if (high == val) return val;
                 if (low < val && high > val)
                 {
@@ -505,7 +506,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             out Material.MaterialPBRMetallicRoughness pbr,
             out KHR_materials_pbrSpecularGlossiness pbrSpec)
         {
-            var roughness = (float)(rhinoMat.Shine / 255.0);
+            var roughness = (float)(1 - rhinoMat.Shine / 255.0);
             var metallic = (float)rhinoMat.Reflectivity;
             var alpha = (float)Math.Max(0.05, 1 - rhinoMat.Transparency);
 
@@ -521,13 +522,13 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             pbrSpec = new KHR_materials_pbrSpecularGlossiness()
             {
                 DiffuseFactor = baseColor,
-                GlossinessFactor = roughness,
+                GlossinessFactor = 1 - roughness,
                 SpecularFactor = rhinoMat.SpecularColor.ToVec3().Scale(metallic),
             };
         }
         internal static void GetPBRMaterial(DisplayMaterial rhinoMat, out Material.MaterialPBRMetallicRoughness pbr, out KHR_materials_pbrSpecularGlossiness pbrSpec)
         {
-            var roughness = (float) rhinoMat.Shine;
+            var roughness = (float) (1 - rhinoMat.Shine);
             var metallic = (rhinoMat.Specular.R + rhinoMat.Specular.G + rhinoMat.Specular.B)/255f / 3f;
             var alpha = (float)Math.Max(0.05, 1 - rhinoMat.Transparency);
 
@@ -543,7 +544,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             pbrSpec = new KHR_materials_pbrSpecularGlossiness()
             {
                 DiffuseFactor = baseColor,
-                GlossinessFactor = roughness,
+                GlossinessFactor = 1 - roughness,
                 SpecularFactor = rhinoMat.Specular.ToVec3()
             };
         }

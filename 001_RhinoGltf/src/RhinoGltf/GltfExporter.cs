@@ -30,7 +30,7 @@ namespace RhinoGltf
         protected RhinoDoc doc;
 
         /// <summary>
-        /// The binding from Rhino material name to glTF material index.
+        /// The binding from Rhino material index to glTF material index.
         /// </summary>
         protected readonly Dictionary<string, int> materialIndexMap = new Dictionary<string, int>();
 
@@ -98,9 +98,10 @@ namespace RhinoGltf
         /// <returns></returns>
         public bool Include(RhinoObject obj)
         {
+            doc = obj.Document;
             var xfm = Conversion.CoordinateTransform(obj.Document);
             var val = AddRhinoObject(obj, xfm);
-            return val != null;
+            return val != null || obj is InstanceObject;
         }
 
         /// <summary>
@@ -256,7 +257,7 @@ namespace RhinoGltf
         protected int AddMaterial(int rhinoMatIndex)
         {
             var rhinoMaterial = doc.Materials[rhinoMatIndex];
-            var name = rhinoMaterial.Name ?? "Rhino Default Material";
+            var name = $"#Material_{rhinoMatIndex}";
             int existingMaterialIndex;
             if (materialIndexMap.TryGetValue(name, out existingMaterialIndex))
             {

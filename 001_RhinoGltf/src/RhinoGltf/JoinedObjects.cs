@@ -252,7 +252,8 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                     ObjectColor == other.ObjectColor &&
                     HasVertexColors == other.HasVertexColors &&
                     HasTextureCoordinates == other.HasTextureCoordinates &&
-                    HasNormals == other.HasNormals;
+                    HasNormals == other.HasNormals &&
+                    Transform == other.Transform;
             }
 
             public override int GetHashCode()

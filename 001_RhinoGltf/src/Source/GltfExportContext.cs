@@ -473,7 +473,7 @@ namespace RhinoGltf
         internal int AddMaterial(int rhinoMatIndex)
         {
             var rhinoMat = doc.Materials[rhinoMatIndex];
-            var name = rhinoMat.Name ?? "Rhino Default Material";
+            var name = string.Format("#Material_{0}", rhinoMatIndex);
 
             if (materialIndexMap.TryGetValue(name, out var index))
             {
