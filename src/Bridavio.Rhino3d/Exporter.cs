@@ -85,7 +85,7 @@ namespace Bridavio.Publish.Rhino3d
             public bool IsDefault;
         }
 
-        private static void AddDocumentNamedLayerStates(Parser exporter, RhinoDoc doc)
+        private static void AddDocumentNamedLayerStates(Parser parser, RhinoDoc doc)
         {
             bool redrawEnabled = doc.Views.RedrawEnabled;
             doc.Views.RedrawEnabled = false;
@@ -105,16 +105,16 @@ namespace Bridavio.Publish.Rhino3d
             foreach (var name in doc.NamedLayerStates.Names.OrderBy(x => x))
             {
                 doc.NamedLayerStates.Restore(name, RestoreLayerProperties.Current | RestoreLayerProperties.Visible);
-                exporter.AddDocument(doc, name);
+                parser.AddDocument(doc, name);
             }
 
-            foreach (var valueTuple in visibilityStates)
+            foreach (var visibilityState in visibilityStates)
             {
-                valueTuple.Key.SetPersistentVisibility(valueTuple.Value.PersistentVisibility);
-                valueTuple.Key.IsVisible = valueTuple.Value.IsVisible;
-                if (valueTuple.Value.IsDefault)
+                visibilityState.Key.SetPersistentVisibility(visibilityState.Value.PersistentVisibility);
+                visibilityState.Key.IsVisible = visibilityState.Value.IsVisible;
+                if (visibilityState.Value.IsDefault)
                 {
-                    doc.Layers.SetCurrentLayerIndex(valueTuple.Value.Index, true);
+                    doc.Layers.SetCurrentLayerIndex(visibilityState.Value.Index, true);
                 }
             }
 

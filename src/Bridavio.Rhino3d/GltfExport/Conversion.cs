@@ -363,10 +363,10 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 return false;
             }
 
-            var isJpgEncoded = true;
+            var mayHaveAlpha = true;
             var extension = Path.GetExtension(fn).ToLower();
             if (extension == ".jpg" || extension == ".jpeg")
-                isJpgEncoded = false;
+                mayHaveAlpha = false;
 
             try
             {
@@ -391,13 +391,13 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
 
                 using (var st = new MemoryStream())
                 {
-                    if (!isJpgEncoded || bitmap.IsOpaque())
+                    if (!mayHaveAlpha || bitmap.IsOpaque())
                     {
                         textureFormat = TextureFormat.Jpeg;
-                        ImageCodecInfo jgpEncoder = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                        ImageCodecInfo jpgEncoder = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
                         var myEncoderParameters = new EncoderParameters() { Param = new EncoderParameter[] { new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)jpgQuality) } };
 
-                        bitmap.Save(st, jgpEncoder, myEncoderParameters);
+                        bitmap.Save(st, jpgEncoder, myEncoderParameters);
                         bitmap.Dispose();
                         bitmap = null;
                         data = st.ToArray();
@@ -460,15 +460,14 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             var matIndex = attribute.MaterialSource == ObjectMaterialSource.MaterialFromLayer
                 ? doc.Layers[attribute.LayerIndex].RenderMaterialIndex
                 : attribute.MaterialIndex;
-            var baseMat = doc.Materials[matIndex];
-            return baseMat;
+            return doc.Materials[matIndex];
         }
 
         internal static bool RequiresTextureCoordinates(ObjectAttributes attribute, RhinoDoc doc)
         {
-            var meat = GetObjectMaterial(attribute, doc);
-            if (meat == null) return false;
-            var bitmapTex = meat.GetBitmapTexture();
+            var material = GetObjectMaterial(attribute, doc);
+            if (material == null) return false;
+            var bitmapTex = material.GetBitmapTexture();
             if (bitmapTex == null) return false;
 
             return true;

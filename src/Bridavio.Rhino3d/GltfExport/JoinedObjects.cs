@@ -190,15 +190,15 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 }
                 return;
             });
-            var joinedObjsByGeo = new Dictionary<RhinoObject, object>();
+            var geometryByObject = new Dictionary<RhinoObject, object>();
             for (int i = 0; i < objs.Count; i++)
             {
                 var obj = objs[i];
                 var r = taskResults[i];
                 if (r != null)
-                    joinedObjsByGeo[obj] = r;
+                    geometryByObject[obj] = r;
             }
-            return joinedObjsByGeo;
+            return geometryByObject;
         }
 
         private static ObjectGltfType GetGltfType(RhinoObject obj)

@@ -158,12 +158,11 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
 
         private IEnumerable<int> GetLayerIndices(IComparableRhinoObject obj)
         {
-            if (obj is ComparableInstanceReference instancereference)
+            if (obj is ComparableInstanceReference instanceReference)
             {
-                var id_def = instancereference.InstanceObject.InstanceDefinition;
-                foreach (var idefObject in id_def.GetObjects())
+                foreach (var definitionObject in instanceReference.InstanceObject.InstanceDefinition.GetObjects())
                 {
-                    yield return idefObject.Attributes.LayerIndex;
+                    yield return definitionObject.Attributes.LayerIndex;
                 }
             }
             else
@@ -365,11 +364,11 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 }
             }
 
-            foreach (var gltfLayer in nodeReferences)
+            foreach (var nodeReference in nodeReferences)
             {
                 foreach (var scene in instance.Scenes)
                 {
-                    var gltfLayerIndex = this.gltfLayerIndices[new SceneLayer(scene, gltfLayer.LayerIndex)];
+                    var gltfLayerIndex = this.gltfLayerIndices[new SceneLayer(scene, nodeReference.LayerIndex)];
 
                     Rhino.Geometry.Plane plane = Rhino.Geometry.Plane.WorldXY;
                     plane.Transform(gltfTransform);
@@ -380,7 +379,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
 
                     this.writer.AddNodeChild(gltfLayerIndex, new Gltf.Net.Schema.Node()
                     {
-                        Mesh = gltfLayer.GltfGeometryIndex,
+                        Mesh = nodeReference.GltfGeometryIndex,
                         Translation = position == Rhino.Geometry.Point3d.Origin ? null : Conversion.ToVec3(position, this.transform),
                         Rotation = rot.IsScalar ? null : Conversion.ToVec4(rot),
                         Scale = scale.X == 1 && scale.Y == 1 && scale.Z == 1 ? null : new Vec3((float)scale.X, (float)scale.Y, (float)scale.Z)
@@ -451,7 +450,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
 
             if (pbr.BaseColorFactor.w < 1f)
             {
-                gltfMat.AlphaMode = new Nullable<Material.MaterialAlphaMode>(Material.MaterialAlphaMode.BLEND);
+                gltfMat.AlphaMode = Material.MaterialAlphaMode.BLEND;
             }
 
             bool hasTexture = false;
@@ -489,7 +488,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             {
                 if (td.HasTransparency)
                 {
-                    gltfMat.AlphaMode = new Nullable<Material.MaterialAlphaMode>(Material.MaterialAlphaMode.BLEND);
+                    gltfMat.AlphaMode = Material.MaterialAlphaMode.BLEND;
                 }
 
                 Dictionary<string, Unknown> textureExtensions = null;
